@@ -1,4 +1,5 @@
 using System;
+using HiveGateway.Extensions;
 
 namespace HiveGateway.Services
 {

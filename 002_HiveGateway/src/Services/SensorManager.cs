@@ -311,7 +311,7 @@ namespace HiveGateway.Services
                 {
                     var timeSinceLast = sensor.LastSensorSyncTime.HasValue ? DateTime.Now - sensor.LastSensorSyncTime.Value : (TimeSpan?)null;
 
-                    if (sensor.LastSensorSyncTime == null || timeSinceLast > Settings.Instance.MinutesBetweenSync)
+                    if (sensor.LastSensorSyncTime == null || timeSinceLast > TimeSpan.FromMinutes(Settings.Instance.MinutesBetweenSync))
                     {
                         sensor.Collect();
                         if (++collectors >= ParallelCollections)

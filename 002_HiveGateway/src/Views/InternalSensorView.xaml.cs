@@ -1,4 +1,3 @@
-using HiveGateway.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

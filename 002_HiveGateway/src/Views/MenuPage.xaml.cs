@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace HiveGateway.Views
 {
-    [XamlFilePath("Views/MenuPage.xaml")]
     public partial class MenuPage : ContentPage
     {
         public ICommand SelectCommand { get; private set; }

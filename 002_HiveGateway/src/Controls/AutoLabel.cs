@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace HiveGateway.Controls
+{
+    public class AutoLabel : Label
+    {
+    }
+}

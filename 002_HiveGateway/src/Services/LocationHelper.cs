@@ -1,0 +1,29 @@
+using Xamarin.Essentials;
+
+namespace HiveGateway.Services
+{
+    public static class LocationHelper
+    {
+        /// <summary>
+        /// The current position, else the last known one, else null.
+        /// </summary>
+        public static async Task<Location> GetCurrentOrLastLocationAsync()
+        {
+            try
+            {
+                return await Geolocation.GetLocationAsync() ?? await Geolocation.GetLastKnownLocationAsync();
+            }
+            catch (Exception)
+            {
+                try
+                {
+                    return await Geolocation.GetLastKnownLocationAsync();
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,52 @@
+// Stand-in for Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes, which no
+// registry here serves: each call writes one line to the console instead of reporting to the service.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.AppCenter
+{
+    public static class AppCenter
+    {
+        public static void Start(string appSecret, params Type[] services)
+        {
+            Console.WriteLine($"AppCenter: started {string.Join(", ", services.Select(s => s.Name))}");
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Analytics
+{
+    public class Analytics
+    {
+        public static void TrackEvent(string name, IDictionary<string, string> properties = null)
+        {
+            Console.WriteLine($"Analytics: {name} {string.Join(" ", (properties ?? new Dictionary<string, string>()).Select(p => p.Key + "=" + p.Value))}");
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Crashes
+{
+    public class Crashes
+    {
+        public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
+        {
+            Console.WriteLine($"Crashes: {exception.GetType().Name}: {exception.Message}");
+        }
+    }
+}
+
+namespace Plugin.DeviceInfo
+{
+    // Stand-in for Plugin.DeviceInfo, which no registry here serves: the phone's id is this machine's name.
+    public static class CrossDeviceInfo
+    {
+        public static DeviceInfoImplementation Current { get; } = new DeviceInfoImplementation();
+    }
+
+    public class DeviceInfoImplementation
+    {
+        public string Id => Environment.MachineName;
+    }
+}
