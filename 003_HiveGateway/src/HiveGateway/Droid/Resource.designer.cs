@@ -6,7 +6,6 @@ namespace HiveGateway.Droid {
 	/// <summary>
 	///  通过 Android 资源标识符访问类
 	///</summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.0.0.73")]
 	public partial class Resource {
 		static Resource() {
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();

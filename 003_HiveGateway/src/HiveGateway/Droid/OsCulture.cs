@@ -1,0 +1,10 @@
+namespace HiveGateway.Droid
+{
+    public class OsCulture : IOsCulture
+    {
+        public string GetCultureName()
+        {
+            return Java.Util.Locale.Default.ToLanguageTag();
+        }
+    }
+}
