@@ -43,7 +43,7 @@ namespace Android.Bluetooth
 {
     public class BluetoothAdapter
     {
-        bool enabled;
+        bool enabled = true;
 
         public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
 
