@@ -264,7 +264,7 @@ static class Program
             switch (element)
             {
                 case Grid grid:
-                    foreach (var row in grid.Children.Where(c => c.IsVisible).OfType<Label>().GroupBy(Grid.GetRow).OrderBy(g => g.Key))
+                    foreach (var row in grid.Children.Where(c => c.IsVisible).OfType<Label>().DistinctBy(l => (Grid.GetRow(l), Grid.GetColumn(l), l.Text)).GroupBy(Grid.GetRow).OrderBy(g => g.Key))
                         Console.WriteLine("  " + string.Join("  ", row.Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t))));
                     break;
                 case Label label when label.Parent is not Grid:
