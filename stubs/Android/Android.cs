@@ -64,9 +64,12 @@ namespace Android.Bluetooth
             }
         }
 
+        /// <summary>
+        /// Starts turning the radio on; it is on a moment later, as on Android.
+        /// </summary>
         public bool Enable()
         {
-            IsEnabled = true;
+            System.Threading.Tasks.Task.Delay(1000).ContinueWith(_ => IsEnabled = true);
             return true;
         }
     }
