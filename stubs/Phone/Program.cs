@@ -70,13 +70,7 @@ static class Program
         Directory.CreateDirectory(data);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
 
-        var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml")).Root;
-        XNamespace android = "http://schemas.android.com/apk/res/android";
-        AppInfo.Name = (string)manifest.Element("application").Attribute(android + "label");
-        AppInfo.VersionString = (string)manifest.Attribute(android + "versionName");
-        AppInfo.BuildString = (string)manifest.Attribute(android + "versionCode");
-        DeviceInfo.Model = "Phone stand-in";
-        DeviceInfo.VersionString = "13";
+        LoadManifest();
         if (options.TryGetValue("--gps", out var gps))
         {
             var numbers = gps.Split(',').Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
@@ -90,6 +84,20 @@ static class Program
         new Thread(ReadTouches) { IsBackground = true }.Start();
         mainLoop.Run();
         return 0;
+    }
+
+    /// <summary>
+    /// The app's name and version from its manifest, as Android installs it.
+    /// </summary>
+    internal static void LoadManifest()
+    {
+        var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml")).Root;
+        XNamespace android = "http://schemas.android.com/apk/res/android";
+        AppInfo.Name = (string)manifest.Element("application").Attribute(android + "label");
+        AppInfo.VersionString = (string)manifest.Attribute(android + "versionName");
+        AppInfo.BuildString = (string)manifest.Attribute(android + "versionCode");
+        DeviceInfo.Model = "Phone stand-in";
+        DeviceInfo.VersionString = "13";
     }
 
     static void Start()
@@ -226,7 +234,7 @@ static class Program
     /// <summary>
     /// The visible elements of the page in reading order, list items through their templates.
     /// </summary>
-    static IEnumerable<object> Elements(object element)
+    internal static IEnumerable<object> Elements(object element)
     {
         if (element is VisualElement { IsVisible: false })
             yield break;
