@@ -185,10 +185,10 @@ public class JobTests
     }
 
     [Fact]
-    public void Database_upgrade_keeps_the_data_across_a_schema_change()
+    public async Task Database_upgrade_keeps_the_data_across_a_schema_change()
     {
         var file = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "data.db3");
-        OnMain(() => SensorDb.Connection.Dispose()).Wait();
+        await OnMain(() => SensorDb.Connection.Dispose());
         File.Delete(file);
         using (var old = new SQLite.SQLiteConnection(file))
         {

@@ -170,15 +170,15 @@ public class RuleTests
     }
 
     [Fact]
-    public void A_half_done_database_upgrade_is_finished_or_discarded()
+    public async Task A_half_done_database_upgrade_is_finished_or_discarded()
     {
         var folder = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         string file = Path.Combine(folder, "data.db3"), upgrade = Path.Combine(folder, "upgrade.db3");
-        OnMain(() =>
+        await OnMain(() =>
         {
             SensorDb.Connection.Insert(new SensorLog { Text = "kept" });
             SensorDb.Connection.Dispose();
-        }).Wait();
+        });
         File.Move(file, upgrade);
 
         SensorDb.Initialize();
