@@ -23,10 +23,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        O = 26,
         P = 28,
-        Q = 29,
-        S = 31,
         Tiramisu = 33,
     }
 
