@@ -1,5 +1,6 @@
-// Stand-in for Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes, which no
-// registry here serves: each call writes one line to the console instead of reporting to the service.
+// Stand-in for Microsoft.AppCenter, Microsoft.AppCenter.Analytics, Microsoft.AppCenter.Crashes and
+// Plugin.DeviceInfo, which no registry here serves: each AppCenter call writes one line to the console instead
+// of reporting to the service, and the device id is this machine's name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,7 +40,6 @@ namespace Microsoft.AppCenter.Crashes
 
 namespace Plugin.DeviceInfo
 {
-    // Stand-in for Plugin.DeviceInfo, which no registry here serves: the phone's id is this machine's name.
     public static class CrossDeviceInfo
     {
         public static DeviceInfoImplementation Current { get; } = new DeviceInfoImplementation();
