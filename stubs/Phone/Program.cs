@@ -52,7 +52,6 @@ static class Program
     static readonly MainLoop mainLoop = new();
     static Activity activity;
     static Radio radio;
-    static bool portrait = true;
 
     static int Main(string[] args)
     {
@@ -191,8 +190,8 @@ static class Program
                 ((IListViewController)list).SendRefreshing();
                 break;
             case "rotate":
-                portrait = !portrait;
-                DeviceDisplay.MainDisplayInfo = new DisplayInfo(portrait ? DisplayOrientation.Portrait : DisplayOrientation.Landscape);
+                DeviceDisplay.MainDisplayInfo = new DisplayInfo(DeviceDisplay.MainDisplayInfo.Orientation == DisplayOrientation.Landscape
+                    ? DisplayOrientation.Portrait : DisplayOrientation.Landscape);
                 Layout();
                 break;
             case "sleep": activity.PerformPause(); break;
@@ -225,7 +224,7 @@ static class Program
 
     static void Layout()
     {
-        var (width, height) = portrait ? (400, 800) : (800, 400);
+        var (width, height) = DeviceDisplay.MainDisplayInfo.Orientation == DisplayOrientation.Landscape ? (800, 400) : (400, 800);
         Application.Current.MainPage.Layout(new Rectangle(0, 0, width, height));
     }
 

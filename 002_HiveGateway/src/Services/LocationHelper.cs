@@ -11,18 +11,23 @@ namespace HiveGateway.Services
         {
             try
             {
-                return await Geolocation.GetLocationAsync() ?? await Geolocation.GetLastKnownLocationAsync();
+                var current = await Geolocation.GetLocationAsync();
+                if (current != null)
+                {
+                    return current;
+                }
             }
             catch (Exception)
             {
-                try
-                {
-                    return await Geolocation.GetLastKnownLocationAsync();
-                }
-                catch (Exception)
-                {
-                    return null;
-                }
+            }
+
+            try
+            {
+                return await Geolocation.GetLastKnownLocationAsync();
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
     }

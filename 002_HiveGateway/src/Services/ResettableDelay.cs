@@ -7,12 +7,12 @@ namespace HiveGateway.Services
     /// </summary>
     public class ResettableDelay
     {
-        private readonly TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
+        private readonly Task<bool> elapsed;
 
         public ResettableDelay(TimeSpan delay)
         {
-            Task.Delay(delay, cancel.Token).ContinueWith(t => completion.TrySetResult(!t.IsCanceled));
+            elapsed = Task.Delay(delay, cancel.Token).ContinueWith(t => !t.IsCanceled);
         }
 
         public void Abort()
@@ -22,7 +22,7 @@ namespace HiveGateway.Services
 
         public TaskAwaiter<bool> GetAwaiter()
         {
-            return completion.Task.GetAwaiter();
+            return elapsed.GetAwaiter();
         }
     }
 }
