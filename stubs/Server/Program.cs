@@ -54,11 +54,20 @@ await app.StartAsync();
 var listener = new TcpListener(IPAddress.Loopback, 32359);
 listener.Start();
 Console.WriteLine("Server: API on https://localhost/api/, uploads on localhost:32359");
-while (true)
+try
 {
-    var client = await listener.AcceptTcpClientAsync();
-    _ = Task.Run(() => new Session(store, audioSeconds).Run(client, certificate));
+    while (true)
+    {
+        var client = await listener.AcceptTcpClientAsync(app.Lifetime.ApplicationStopping);
+        _ = Task.Run(() => new Session(store, audioSeconds).Run(client, certificate));
+    }
 }
+catch (OperationCanceledException)
+{
+}
+listener.Stop();
+await app.StopAsync();
+return 0;
 
 record SensorInfo(int ID, int HiveID, string Name, int ProjectID, uint? LastTime);
 
@@ -71,7 +80,8 @@ class Store(Dictionary<string, string> names)
     readonly List<string> ids = new();
 
     /// <summary>
-    /// Null for an address that has neither a name nor samples here.
+    /// Null for an address that has neither a name nor samples here. LastTime is the sensor time of the sample
+    /// stored last, where the sensor's journal stands here (after a power loss, below earlier ones).
     /// </summary>
     public SensorInfo Info(string address)
     {
@@ -83,7 +93,7 @@ class Store(Dictionary<string, string> names)
             if (!ids.Contains(address, StringComparer.OrdinalIgnoreCase))
                 ids.Add(address);
             var id = ids.FindIndex(a => string.Equals(a, address, StringComparison.OrdinalIgnoreCase)) + 1;
-            return new SensorInfo(id, 1, names.GetValueOrDefault(address), 1, has && list.Count > 0 ? list.Max(s => s.Time) : null);
+            return new SensorInfo(id, 1, names.GetValueOrDefault(address), 1, has && list.Count > 0 ? list[^1].Time : null);
         }
     }
 
