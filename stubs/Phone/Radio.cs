@@ -2,6 +2,7 @@
 // a text file. They advertise while the phone's Bluetooth is on, accept connections and serve the OTA, Hive
 // and audio characteristics that the gateway reads.
 using System.Diagnostics;
+using System.Globalization;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Android.Bluetooth;
@@ -77,13 +78,16 @@ class SimulatedSensor : IBleDevice
     uint clockBase;
 
     /// <summary>
-    /// From the words ADDRESS TYPE FIRMWARE [KEY] of a sensors file line.
+    /// From the words ADDRESS TYPE FIRMWARE [KEY] of a sensors file line; TYPE is heart, scale or the class and type
+    /// bytes in four hex digits.
     /// </summary>
     public SimulatedSensor(string[] words)
     {
         Address = words[0];
         Uuid = Guid.Parse("00000000-0000-0000-0000-" + words[0].Replace(":", ""));
-        Type = words[1] == "heart" ? SensorType.Internal : words[1] == "scale" ? SensorType.External : throw new FormatException($"unknown sensor type {words[1]}");
+        Type = words[1] == "heart" ? SensorType.Internal : words[1] == "scale" ? SensorType.External
+            : words[1].Length == 4 && ushort.TryParse(words[1], NumberStyles.AllowHexSpecifier, null, out var type) ? (SensorType)type
+            : throw new FormatException($"unknown sensor type {words[1]}");
         Firmware = words[2].Split('.').Select(byte.Parse).ToArray();
         Key = words.Length > 3 ? Convert.FromHexString(words[3]) : null;
     }
@@ -137,7 +141,7 @@ class SimulatedSensor : IBleDevice
         var data = new byte[] { 0xFF, 0xFF, (byte)((ushort)Type >> 8), (byte)Type, (byte)age, (byte)(age >> 8) }.Concat(payload).ToArray();
         var advertisement = new Advertisement { Device = this, Rssi = rssi, TxPower = 4 };
         advertisement.Records[BleAdvertisementRecord.ManufacturerSpecificData] = data;
-        advertisement.Records[BleAdvertisementRecord.CompleteLocalName] = System.Text.Encoding.ASCII.GetBytes(Type == SensorType.Internal ? "Hive Heart" : "Hive Scale");
+        advertisement.Records[BleAdvertisementRecord.CompleteLocalName] = System.Text.Encoding.ASCII.GetBytes(Type == SensorType.Internal ? "Hive Heart" : Type == SensorType.External ? "Hive Scale" : "Hive Sensor");
         return advertisement;
     }
 
