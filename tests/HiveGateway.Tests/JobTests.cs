@@ -37,6 +37,8 @@ public class JobTests
     [Fact]
     public async Task Scan_page_lists_each_sensor_in_the_view_for_its_type_with_its_readings()
     {
+        // Each sensor advertises again while the server is still asked about it.
+        ServerDelay = TimeSpan.FromSeconds(2.5);
         InRange("AA:BB:CC:00:00:01 heart 1.2.0", Heart1);
         InRange("AA:BB:CC:00:00:02 scale 1.1.0", Scale1);
         await WaitUntil(() => SensorManager.Instance.Sensors.Count(s => s.Data != null && s.Rssi != null) == 2);
@@ -54,6 +56,7 @@ public class JobTests
         Assert.Contains("42.50 kg", Texts(scale));
         Assert.Contains(Texts(scale), t => t.StartsWith("-"));
         await WaitUntil(() => SensorManager.Instance.Sensors.All(s => s.CollectorState == CollectorState.Finished));
+        Assert.Equal(2, Count("Sensor"));
     }
 
     [Fact]
@@ -85,7 +88,8 @@ public class JobTests
         Geolocation.Fix = new Location(48.5, 16.25, 190);
         var output = new MemoryStream();
 
-        await OnMain(() => new Sender(manager, new MemoryStream([1, 0, 1, 0]), output).Run());
+        // The samples' commit is answered with two payload bytes, which are skipped before the logs' reply.
+        await OnMain(() => new Sender(manager, new Uploads.NetworkInput([3, 0, 9, 0, 1, 0]), output).Run());
 
         var frames = Uploads.Frames(output.ToArray());
         Assert.Equal(new[] { 1, 7, 0, 4, 5, 5, 5, 255, 64, 255 }, frames.Select(f => f.Command));
@@ -202,6 +206,19 @@ public class JobTests
         Assert.Equal((7, 100u, false), (record.SensorID, record.Time, record.Sync));
         Assert.Equal(new byte[] { 1, 2 }, record.Data);
         Assert.Equal(0, Count("Sensor"));
+
+        // A row that the new schema can't take stops the upgrade, and the data file keeps it.
+        SensorDb.Connection.Dispose();
+        File.Delete(file);
+        using (var old = new SQLite.SQLiteConnection(file))
+        {
+            old.Execute("CREATE TABLE [SensorLog] ([ID] varchar primary key, [Text] varchar)");
+            old.Execute("INSERT INTO [SensorLog] VALUES ('a', 'kept')");
+        }
+        Assert.ThrowsAny<SQLite.SQLiteException>(SensorDb.Initialize);
+        SensorDb.Connection.Dispose();
+        using (var kept = new SQLite.SQLiteConnection(file))
+            Assert.Equal("kept", kept.ExecuteScalar<string>("SELECT [Text] FROM [SensorLog]"));
     }
 
     [Fact]

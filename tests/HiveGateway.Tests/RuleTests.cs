@@ -1,3 +1,5 @@
+using System.Reactive.Linq;
+using HiveBluetooth;
 using HiveGateway.Models;
 using HiveGateway.Services;
 using HiveGateway.Views;
@@ -214,6 +216,78 @@ public class RuleTests
 
         await OnMain(() => ((IListViewController)Program.Elements(Shell.Current.CurrentPage).OfType<ListView>().Single()).SendRefreshing());
         Assert.Equal(CollectorState.Found, await OnMain(() => Found("AA:BB:CC:00:00:01").CollectorState));
+    }
+
+    /// <summary>
+    /// A permission prompt during which the user turns Bluetooth on.
+    /// </summary>
+    class PromptTurningBluetoothOn : IBluetoothController
+    {
+        public async Task<bool> GetPermissionAsync()
+        {
+            Android.Bluetooth.BluetoothAdapter.DefaultAdapter.IsEnabled = true;
+            await Task.Delay(500);
+            return true;
+        }
+
+        public Task EnableOrShowAlertAsync() => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Bluetooth_turned_on_during_the_prompt_scans_again()
+    {
+        DependencyService.RegisterSingleton<IBluetoothController>(new PromptTurningBluetoothOn());
+        try
+        {
+            await OnMain(() => Android.Bluetooth.BluetoothAdapter.DefaultAdapter.IsEnabled = false);
+            await Task.Delay(1000);
+            InRange("AA:BB:CC:00:00:01 heart 1.2.0", Heart1);
+            await WaitUntil(() => Found("AA:BB:CC:00:00:01") != null);
+        }
+        finally
+        {
+            DependencyService.RegisterSingleton<IBluetoothController>(new Droid.BluetoothController());
+        }
+    }
+
+    /// <summary>
+    /// A sensor's Hive service whose replay sends one record and then breaks off.
+    /// </summary>
+    class BrokenReplay : IBleConnection, IBleService, IBleCharacteristic
+    {
+        public Task<IEnumerable<IBleService>> GetServicesAsync() => Task.FromResult<IEnumerable<IBleService>>([this]);
+        public Task<int> RequestMaximumWriteAsync(int size) => Task.FromResult(size);
+        public Task DisconnectAsync() => Task.CompletedTask;
+        Guid IBleService.Uuid => Guids.svcHive;
+        public Task<IEnumerable<IBleCharacteristic>> GetCharacteristicsAsync() => Task.FromResult<IEnumerable<IBleCharacteristic>>([this]);
+        Guid IBleCharacteristic.Uuid => Guids.chReplay;
+        public Task<byte[]> ReadAsync() => throw new NotSupportedException();
+        public Task WriteAsync(byte[] value) => Task.CompletedTask;
+        public Task WriteWithoutResponseAsync(byte[] value) => Task.CompletedTask;
+        public bool CanRead() => false;
+        public bool CanWriteWithoutResponse() => true;
+
+        public IObservable<byte[]> Notifications() => Observable.Return(Convert.FromHexString("01" + Heart1))
+            .Concat(Observable.Throw<byte[]>(new TimeoutException()).DelaySubscription(TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task A_replay_that_breaks_off_is_asked_for_again_from_the_same_start()
+    {
+        var (_, sensor, _) = await Uploads.SensorWithRecords();
+        var simulated = new SimulatedSensor(["AA:BB:CC:00:00:01", "heart", "1.2.0"]);
+        simulated.Records.AddRange([Convert.FromHexString(Heart1), Convert.FromHexString(Heart2)]);
+        await OnMain(() =>
+        {
+            sensor.UpdateDevice(simulated);
+            typeof(Services.Sensor).GetField("_connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(sensor, new BrokenReplay());
+        });
+
+        await OnMain(() => sensor.Collect());
+        Assert.Equal((CollectorState.Failed, 0), await OnMain(() => (sensor.CollectorState, Count(nameof(SensorRecord)))));
+
+        await OnMain(() => sensor.Collect());
+        Assert.Equal(2, await OnMain(() => Count(nameof(SensorRecord))));
     }
 
     [Fact]

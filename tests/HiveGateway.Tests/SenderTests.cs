@@ -41,6 +41,18 @@ static class Uploads
         }
         return frames;
     }
+
+    /// <summary>
+    /// The server's replies as they come over the network: each read completes later, on the main loop.
+    /// </summary>
+    public class NetworkInput(byte[] replies) : MemoryStream(replies)
+    {
+        public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
+            await Task.Yield();
+            return await base.ReadAsync(buffer, offset, count, cancellationToken);
+        }
+    }
 }
 
 public class SenderTests
@@ -86,5 +98,11 @@ public class SenderTests
         var next = frames.Single(f => f.Command == (102 | 128)).Payload;
         Assert.Equal(1 + 4 + 8000, next.Length);
         Assert.Equal(CollectorState.Finished, sensor.CollectorState);
+
+        // With the connection closed the recording fails, and the server is told so.
+        await OnMain(() => sensor.CollectorState = CollectorState.WaitingForConfiguration);
+        output = new MemoryStream();
+        await Assert.ThrowsAsync<EndOfStreamException>(() => OnMain(() => new Sender(manager, new MemoryStream([.. audioRequest, 1, 0]), output).Run()));
+        Assert.Equal(new byte[] { 5 }, Uploads.Frames(output.ToArray()).Single(f => f.Command == (102 | 128)).Payload);
     }
 }

@@ -25,6 +25,7 @@ static class TestPhone
     public static readonly MainActivity Activity = new();
     public static readonly Dictionary<string, SensorInfo> Server = new(StringComparer.OrdinalIgnoreCase);
     public static readonly List<string> ServerRequests = new();
+    public static TimeSpan ServerDelay;
 
     static TestPhone()
     {
@@ -51,6 +52,7 @@ static class TestPhone
         SensorDb.Initialize();
         SensorManager.Instance.Sensors.Clear();
         Radio.Sensors.Clear();
+        ServerDelay = TimeSpan.Zero;
         lock (Server)
         {
             Server.Clear();
@@ -113,7 +115,7 @@ static class TestPhone
     public static int Count(string table) => SensorDb.Connection.ExecuteScalar<int>($"SELECT COUNT(*) FROM [{table}]");
 
     /// <summary>
-    /// The monitoring server's GET api/sensors/{address}: the SensorInfo in Server, else 404.
+    /// The monitoring server's GET api/sensors/{address}, after ServerDelay: the SensorInfo in Server, else 404.
     /// </summary>
     class ApiHandler : IClientHandler
     {
@@ -121,15 +123,16 @@ static class TestPhone
 
         class Handler : HttpClientHandler
         {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
+                await Task.Delay(ServerDelay, cancellationToken);
                 var address = request.RequestUri.Segments.Last();
                 lock (Server)
                 {
                     ServerRequests.Add(address);
-                    return Task.FromResult(Server.TryGetValue(address, out var info)
+                    return Server.TryGetValue(address, out var info)
                         ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(JsonConvert.SerializeObject(info)) }
-                        : new HttpResponseMessage(HttpStatusCode.NotFound));
+                        : new HttpResponseMessage(HttpStatusCode.NotFound);
                 }
             }
         }

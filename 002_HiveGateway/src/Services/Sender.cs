@@ -154,7 +154,7 @@ internal class Sender {
                     var finished = false;
                     // The whole configuration exchange, including audio recording, shares one
                     // 10-second budget.
-                    var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                    using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 
                     try {
                         while (!finished) {
@@ -168,9 +168,14 @@ internal class Sender {
                                     var raw = await sensor.TryRecordAudioAsync(10, duration);
                                     reply = raw != null && raw.Any() ? Reply.Success : Reply.InvalidLength;
                                     if (reply == Reply.Success) {
+                                        lastConfigStatus = ConfigStatus.Success;
                                         // Four zero bytes precede the recorded audio in the reply
                                         // payload.
                                         replyPayload = new byte[4].Concat(raw!).ToArray();
+                                    }
+                                    else {
+                                        lastConfigStatus = ConfigStatus.AudioRecordError;
+                                        replyPayload = Array.Empty<byte>();
                                     }
 
                                     break;
@@ -211,6 +216,8 @@ internal class Sender {
                             { "State", sensor.CollectorState.ToString() },
                             { "Address", sensor.Address.ToHexString(true, true) },
                         });
+                        // Unread reply bytes may be left on the stream, so the session ends here.
+                        throw;
                     }
                     finally {
                         // The connection is closed in every case, so on success
@@ -253,7 +260,7 @@ internal class Sender {
                         throw new Exception($"Unexpected reply: {reply}");
                     }
 
-                    Skip(length);
+                    await Skip(length);
 
                     sensor.BatchSynced(batch);
                 }
@@ -358,7 +365,7 @@ internal class Sender {
             throw new Exception($"Unexpected reply: {reply}");
         }
 
-        Skip(length);
+        await Skip(length);
 
         SensorDb.Connection.Execute($"DELETE FROM [{nameof(SensorLog)}] WHERE [ID] <= ?", logs.Last().ID);
 
@@ -422,11 +429,15 @@ internal class Sender {
     }
 
     /// <summary>
-    /// async void: callers continue without waiting for these bytes to be consumed.
+    /// Throws if the stream ends before these bytes are consumed.
     /// </summary>
-    private async void Skip(int length) {
+    private async Task Skip(int length) {
         while (length > 0) {
             var len = await input.ReadAsync(tmp, 0, Math.Min(length, tmp.Length));
+            if (len <= 0) {
+                throw new EndOfStreamException();
+            }
+
             length -= len;
         }
     }

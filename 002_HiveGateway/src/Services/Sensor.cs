@@ -663,6 +663,10 @@ namespace HiveGateway.Services
 
                     int n = 0;
                     List<SensorRecord> recordsBatch = new List<SensorRecord>();
+                    // Records reach the database only at the end marker, so a replay that fails
+                    // before it puts these positions back and the next one asks for them again.
+                    var lastRecordBefore = lastRecord;
+                    var nextToSendBefore = nextToSend;
                     // If no notification arrives for 30 s, the stream errors, and Collect fails
                     // through the catch. Notifications are grouped per 500 ms or 100 items and
                     // handled on the captured synchronization context.
@@ -769,6 +773,8 @@ namespace HiveGateway.Services
                         }, error =>
                         {
                             Log($"Error: {error}");
+                            lastRecord = lastRecordBefore;
+                            nextToSend = nextToSendBefore;
                             done.SetException(error);
                         }))
                     {

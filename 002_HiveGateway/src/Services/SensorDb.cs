@@ -180,9 +180,9 @@ namespace HiveGateway.Services
             }
             catch
             {
-                // A failed copy is rolled back silently, leaving the new file with the empty
-                // schema, which then replaces the data file.
+                // A failed copy is rolled back and rethrown, so Initialize keeps the data file.
                 dst.Rollback();
+                throw;
             }
             finally
             {

@@ -155,6 +155,11 @@ namespace HiveGateway.Services
         /// </summary>
         private HashSet<Sensor> updatingNames = new HashSet<Sensor>();
 
+        /// <summary>
+        /// Devices whose sensor is being created, so their next advertisements add no second one.
+        /// </summary>
+        private HashSet<Guid> creatingSensors = new HashSet<Guid>();
+
         internal async Task UpdateSensorName(Sensor sensor)
         {
             if (!sensor.HasAddress)
@@ -210,10 +215,11 @@ namespace HiveGateway.Services
                     break;
                 case BleAdapterState.NotAvailable:
                     IsBluetoothRunning = false;
-                    await TryEnableBluetoothAsync();
-
+                    // Cleared before the prompt, which may turn the adapter on while it is awaited.
                     StopScanning();
                     readyAdapter = null;
+
+                    await TryEnableBluetoothAsync();
 
                     break;
             }
@@ -425,6 +431,11 @@ namespace HiveGateway.Services
                     name = ad.SensorTypeName;
                 }
 
+                if (!creatingSensors.Add(adv.Device.Uuid))
+                {
+                    return;
+                }
+
                 var data = new Models.Sensor
                 {
                     Guid = adv.Device.Uuid,
@@ -435,6 +446,7 @@ namespace HiveGateway.Services
                 SensorDb.Connection.Insert(data);
                 Sensors.Add(sensor = await CreateSensorAsync(data, null, null, null));
                 sensorIdMap[data.ID] = sensor;
+                creatingSensors.Remove(adv.Device.Uuid);
                 UpdateSensorName(sensor);
             }
             if (sensor == null)
@@ -501,7 +513,7 @@ namespace HiveGateway.Services
                 var ble = DependencyService.Get<IBle>();
                 ble.WhenAdapterChanges().Subscribe(OnAdapterChanged);
             }
-            if (IsBluetoothRunning)
+            if (!IsBluetoothRunning)
             {
                 await TryEnableBluetoothAsync();
             }

@@ -48,7 +48,7 @@ namespace HiveGateway.Services
                     {
                         foreach (var item in response.Content.Headers)
                         {
-                            headers += String.Format("{0}:{1}", item.Key, item.Value);
+                            headers += String.Format("{0}:{1};", item.Key, String.Join(",", item.Value));
                         }
 
                         json = await response.Content.ReadAsStringAsync();
