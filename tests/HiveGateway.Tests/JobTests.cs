@@ -192,13 +192,18 @@ public class JobTests
     public async Task Database_upgrade_keeps_the_data_across_a_schema_change()
     {
         var file = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "data.db3");
-        await OnMain(() => SensorDb.Connection.Dispose());
-        File.Delete(file);
-        using (var old = new SQLite.SQLiteConnection(file))
+        async Task OldDataFile(params string[] statements)
         {
-            old.Execute("CREATE TABLE [SensorRecord] ([ID] integer primary key autoincrement, [SensorID] integer, [Time] integer, [Data] blob, [Gone] varchar)");
-            old.Execute("INSERT INTO [SensorRecord] ([SensorID], [Time], [Data], [Gone]) VALUES (7, 100, x'0102', 'x')");
+            await OnMain(() => SensorDb.Connection.Dispose());
+            File.Delete(file);
+            using var old = new SQLite.SQLiteConnection(file);
+            foreach (var statement in statements)
+                old.Execute(statement);
         }
+
+        await OldDataFile(
+            "CREATE TABLE [SensorRecord] ([ID] integer primary key autoincrement, [SensorID] integer, [Time] integer, [Data] blob, [Gone] varchar)",
+            "INSERT INTO [SensorRecord] ([SensorID], [Time], [Data], [Gone]) VALUES (7, 100, x'0102', 'x')");
 
         SensorDb.Initialize();
 
@@ -208,13 +213,7 @@ public class JobTests
         Assert.Equal(0, Count("Sensor"));
 
         // A row that the new schema can't take stops the upgrade, and the data file keeps it.
-        SensorDb.Connection.Dispose();
-        File.Delete(file);
-        using (var old = new SQLite.SQLiteConnection(file))
-        {
-            old.Execute("CREATE TABLE [SensorLog] ([ID] varchar primary key, [Text] varchar)");
-            old.Execute("INSERT INTO [SensorLog] VALUES ('a', 'kept')");
-        }
+        await OldDataFile("CREATE TABLE [SensorLog] ([ID] varchar primary key, [Text] varchar)", "INSERT INTO [SensorLog] VALUES ('a', 'kept')");
         Assert.ThrowsAny<SQLite.SQLiteException>(SensorDb.Initialize);
         SensorDb.Connection.Dispose();
         using (var kept = new SQLite.SQLiteConnection(file))

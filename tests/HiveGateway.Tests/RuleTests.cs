@@ -280,7 +280,7 @@ public class RuleTests
         await OnMain(() =>
         {
             sensor.UpdateDevice(simulated);
-            typeof(Services.Sensor).GetField("_connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(sensor, new BrokenReplay());
+            Uploads.Connect(sensor, new BrokenReplay());
         });
 
         await OnMain(() => sensor.Collect());

@@ -26,6 +26,12 @@ static class Uploads
     });
 
     /// <summary>
+    /// The open connection that the sensor's collection would have left for the sender.
+    /// </summary>
+    public static void Connect(Services.Sensor sensor, HiveBluetooth.IBleConnection connection) =>
+        typeof(Services.Sensor).GetField("_connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(sensor, connection);
+
+    /// <summary>
     /// The frames Sender wrote: LEB128 length, command, payload.
     /// </summary>
     public static List<(int Command, byte[] Payload)> Frames(byte[] bytes)
@@ -81,7 +87,7 @@ public class SenderTests
         var connection = await simulated.ConnectAsync(1000);
         await OnMain(() =>
         {
-            typeof(Services.Sensor).GetField("_connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(sensor, connection);
+            Uploads.Connect(sensor, connection);
             sensor.FirmwareVersion = new FirmwareVersion("1.2.0");
             sensor.CollectorState = CollectorState.WaitingForConfiguration;
             SensorDb.Connection.Insert(new SensorLog { SensorID = 1, Text = "log" });
