@@ -457,9 +457,7 @@ namespace HiveGateway.Services
 
 		public async Task Collect()
 		{
-			var owner = this;
-
-			IBleDevice device = owner.Device;
+			IBleDevice device = this.Device;
 
 			this.IsCollecting = true;
 			this.CollectorState = CollectorState.FetchingFromServer;
@@ -475,7 +473,7 @@ namespace HiveGateway.Services
 				{
 					if (this.connectReference != null)
 					{
-						this._connection = await device.ConnectPatternAsync(connectReference, 5000, (300), (300), 2);
+						this._connection = await device.ConnectPatternAsync(connectReference, 5000, 300, 300, 2);
 						connectRetry++;
 					}
 					else
@@ -602,7 +600,7 @@ namespace HiveGateway.Services
 					}
 				}
 
-				if (owner.db.Address == null)
+				if (this.db.Address == null)
 				{
 					if (!services.TryGetValue(Guids.svcDevInfo, out var devInfoService))
 					{
@@ -629,7 +627,7 @@ namespace HiveGateway.Services
 
 					this.Log($"Hardware address retrieved: {deviceId.ToHexString(true, true)}");
 
-					await owner.Owner.UpdateSensorName(owner);
+					await this.Owner.UpdateSensorName(this);
 				}
 
 				if (services.TryGetValue(Guids.svcHive, out var svcHive))
@@ -639,15 +637,15 @@ namespace HiveGateway.Services
 
 					// A key is read only when none is stored, and it is kept only if it is exactly
 					// 16 bytes.
-					if (owner.Key == null && characteristics.TryGetValue(Guids.chConfig, out var configCharacteristic) && configCharacteristic.CanRead())
+					if (this.Key == null && characteristics.TryGetValue(Guids.chConfig, out var configCharacteristic) && configCharacteristic.CanRead())
 					{
 						byte[] key = await configCharacteristic.ReadAsync().TimeoutAfter(BtOperationTimeoutMs);
 						if (key.Length == 16)
 						{
 							this.Log($"Key retrieved: {key.ToHexString(true)}");
-							owner.db.Key = key;
-							SensorDb.Connection.Update(owner.db);
-							owner.FireChanged(null);
+							this.db.Key = key;
+							SensorDb.Connection.Update(this.db);
+							this.FireChanged(null);
 						}
 					}
 
@@ -837,7 +835,7 @@ namespace HiveGateway.Services
 			{
 				Crashes.TrackError(ex, new Dictionary<string, string>() { { "Desc", "Sensor.Collect() v2" }, { "State", CollectorState.ToString() }, { "Address", Address.ToHexString(true, true) }});
 				Log($"Collector failed: {ex}");
-				owner.Device.InvalidateServiceCache();
+				this.Device.InvalidateServiceCache();
                 CollectorState = CollectorState.Failed;
 			}
 			finally
