@@ -403,19 +403,19 @@ namespace HiveGateway.Services
 
                 if (ad == null)
                 {
-                    var nb = adv[BleAdvertisementRecord.CompleteLocalName];
-                    if (nb == null)
+                    var nameBytes = adv[BleAdvertisementRecord.CompleteLocalName];
+                    if (nameBytes == null)
                     {
                         return;
                     }
 
-                    var n = Encoding.ASCII.GetString(nb);
+                    var localName = Encoding.ASCII.GetString(nameBytes);
 
-                    if (n.StartsWith("Hive Heart", StringComparison.OrdinalIgnoreCase))
+                    if (localName.StartsWith("Hive Heart", StringComparison.OrdinalIgnoreCase))
                     {
                         type = SensorType.Internal;
                     }
-                    else if (n.StartsWith("Hive Scale", StringComparison.OrdinalIgnoreCase))
+                    else if (localName.StartsWith("Hive Scale", StringComparison.OrdinalIgnoreCase))
                     {
                         type = SensorType.External;
                     }
@@ -490,18 +490,18 @@ namespace HiveGateway.Services
                         sensor.Type |= SensorType.ClassHive;
                     }
                     var last = SensorDb.Connection.FindWithQuery<SensorRecord>("SELECT * FROM [SensorRecord] WHERE [SensorID] = ? ORDER BY [Time] DESC LIMIT 1", sensor.ID);
-                    SensorRecord next = last;
-                    SensorRecord plast = null;
+                    SensorRecord lastSent = last;
+                    SensorRecord nextToSend = null;
 
                     // When the newest record is unsent, find the newest sent one and the oldest
                     // unsent one as the send starting point.
-                    if (next != null && !next.Sync)
+                    if (lastSent != null && !lastSent.Sync)
                     {
-                        next = SensorDb.Connection.FindWithQuery<SensorRecord>("SELECT * FROM [SensorRecord] WHERE [SensorID] = ? AND [Sync] = 1 ORDER BY [Time] DESC LIMIT 1", sensor.ID);
-                        plast = SensorDb.Connection.FindWithQuery<SensorRecord>("SELECT * FROM [SensorRecord] WHERE [SensorID] = ? AND [Sync] = 0 ORDER BY [Time] LIMIT 1", sensor.ID);
+                        lastSent = SensorDb.Connection.FindWithQuery<SensorRecord>("SELECT * FROM [SensorRecord] WHERE [SensorID] = ? AND [Sync] = 1 ORDER BY [Time] DESC LIMIT 1", sensor.ID);
+                        nextToSend = SensorDb.Connection.FindWithQuery<SensorRecord>("SELECT * FROM [SensorRecord] WHERE [SensorID] = ? AND [Sync] = 0 ORDER BY [Time] LIMIT 1", sensor.ID);
                     }
 
-                    var obj = await CreateSensorAsync(sensor, last, next, plast);
+                    var obj = await CreateSensorAsync(sensor, last, lastSent, nextToSend);
                     Sensors.Add(obj);
                     sensorIdMap[sensor.ID] = obj;
                 }
@@ -527,8 +527,7 @@ namespace HiveGateway.Services
                 bool? permissionResult = null;
                 try
                 {
-                    var permission = await btService.GetPermissionAsync();
-                    permissionResult = permission;
+                    permissionResult = await btService.GetPermissionAsync();
                     await btService.EnableOrShowAlertAsync();
                 }
                 catch (Exception ex)
