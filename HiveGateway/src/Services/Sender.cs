@@ -226,9 +226,8 @@ internal class Sender {
                     }
                 }
 
-                uint? max = null;
                 idle = false;
-                var batch = sensor.GetSyncBatch(max);
+                var batch = sensor.GetSyncBatch(null);
                 if (batch.Any()) {
                     Console.WriteLine(
                         $"Sender: Syncing {batch.Count} records for {sensor}, starting at {sensor.NextToSend}"
@@ -246,7 +245,7 @@ internal class Sender {
                         ms.WriteByte((byte)record.Rssi);
                         // The second time field is the record time shifted by the sensor's
                         // TimeOffset, wrapping on uint overflow.
-                        ms.WriteLE32((int)((uint)record.Time + sensor.TimeOffset));
+                        ms.WriteLE32((int)(record.Time + sensor.TimeOffset));
                         ms.Write(record.Data, 0, record.Data.Length);
                         await Send(Command.Sample3, ms);
                     }
