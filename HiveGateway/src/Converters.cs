@@ -33,7 +33,7 @@ namespace HiveGateway
     }
 
     /// <summary>
-    /// Shows an enum value as the text its resource key, type name and value name, holds.
+    /// Shows an enum value as the text of its resource key: the type name, an underscore and the value name.
     /// </summary>
     public class EnumTranslator : IValueConverter
     {

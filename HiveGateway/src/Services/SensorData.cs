@@ -111,9 +111,8 @@ namespace HiveGateway.Services
         public SensorDataInternal(byte[] payload) : base(payload) { }
 
         /// <summary>
-        /// Payloads longer than 11 bytes use a different voltage base and span: byte 255 gives 3500
-        /// instead of 3500 under the short form only by coincidence of the end points, while byte 0
-        /// gives 2000 instead of 2500.
+        /// Payloads longer than 11 bytes use a different voltage base and span: byte 0 gives 2000
+        /// instead of 2500, while byte 255 gives 3500 in both forms.
         /// </summary>
         public decimal Voltage { get { return (Length > 11 ? (2000 + this[4] * 1500 / 255) : (2500 + this[4] * 1000 / 255)).ToDecimal(3); } }
         public decimal Humidity { get { return (this[5] * 1000 / 255).ToDecimal(1); } }
