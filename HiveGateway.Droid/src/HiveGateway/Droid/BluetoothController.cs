@@ -7,9 +7,9 @@ namespace HiveGateway.Droid
     {
         public Task EnableOrShowAlertAsync()
         {
-            // Does nothing when either the adapter holder or its adapter is null. Completes at
+            // Does nothing when either the Bluetooth manager or its adapter is null. Completes at
             // once without waiting for Bluetooth to turn on.
-            MainActivity.BluetoothAdapter?.Adapter?.Enable();
+            MainActivity.BluetoothManager?.Adapter?.Enable();
             return Task.CompletedTask;
         }
 

@@ -10,7 +10,7 @@ namespace HiveGateway.Droid
     [Activity(Label = "HiveGateway", Icon = "@drawable/BeeAlpha", MainLauncher = true)]
     public class MainActivity : FormsAppCompatActivity
     {
-        public static BluetoothManager BluetoothAdapter { get; private set; }
+        public static BluetoothManager BluetoothManager { get; private set; }
 
         public static ContentResolver ContentResolverPublic { get; private set; }
 
@@ -21,7 +21,7 @@ namespace HiveGateway.Droid
             base.OnCreate(savedInstanceState);
             Forms.Init(this, savedInstanceState);
 
-            BluetoothAdapter = (BluetoothManager)GetSystemService(BluetoothService);
+            BluetoothManager = (BluetoothManager)GetSystemService(BluetoothService);
             LocationManager = (Android.Locations.LocationManager)GetSystemService(LocationService);
             ContentResolverPublic = ContentResolver;
 
