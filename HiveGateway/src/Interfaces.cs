@@ -19,7 +19,7 @@ namespace HiveGateway
         Task<bool> GetPermissionAsync();
     }
 
-    public interface ILocationManger
+    public interface ILocationManager
     {
         bool IsLocationEnabled();
     }

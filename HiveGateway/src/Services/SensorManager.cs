@@ -285,7 +285,7 @@ namespace HiveGateway.Services
         {
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
-                IsLocationRunning = DependencyService.Get<ILocationManger>().IsLocationEnabled();
+                IsLocationRunning = DependencyService.Get<ILocationManager>().IsLocationEnabled();
             }
             else
             {

@@ -7,7 +7,7 @@ using Microsoft.AppCenter.Crashes;
 
 namespace HiveGateway.Droid
 {
-    class LocationManager :  ILocationManger
+    class LocationManager :  ILocationManager
     {
         public bool IsLocationEnabled()
         {

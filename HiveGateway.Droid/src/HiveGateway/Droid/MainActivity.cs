@@ -26,7 +26,7 @@ namespace HiveGateway.Droid
             ContentResolverPublic = ContentResolver;
 
             DependencyService.Register<IBluetoothController, BluetoothController>();
-            DependencyService.Register<ILocationManger, LocationManager>();
+            DependencyService.Register<ILocationManager, LocationManager>();
             DependencyService.Register<IOsCulture, OsCulture>();
 
             LoadApplication(new App());
