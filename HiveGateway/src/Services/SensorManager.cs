@@ -110,7 +110,7 @@ namespace HiveGateway.Services
 
         public SensorManager()
         {
-            BleOperationQueueConfiguration.DefaultTimeoutMs = 10000;
+            BleOperationQueueConfiguration.DefaultTimeoutMs = Sensor.BtOperationTimeoutMs;
 
             RetryCommand = new Command(() =>
             {
